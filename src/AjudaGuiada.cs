@@ -486,6 +486,95 @@ namespace AjudaGuiada
         public static bool Windows { get { return Environment.OSVersion.Platform == PlatformID.Win32NT; } }
     }
 
+    /// <summary>Gancho de teclado de baixo nível da thread que o cria; fora do Windows nada é instalado e as teclas chegam por PreFilterMessage.</summary>
+    public sealed class HelpKeyboardHook : IDisposable
+    {
+        private delegate IntPtr HookProcedure(int code, IntPtr message, IntPtr data);
+
+        private readonly Func<Keys, bool, bool> handler;
+        private readonly HookProcedure procedure;
+        private readonly HashSet<Keys> held = new HashSet<Keys>();
+        private IntPtr hook;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern IntPtr SetWindowsHookEx(int hookId, HookProcedure procedure, IntPtr module, uint threadId);
+        [DllImport("user32.dll")]
+        private static extern bool UnhookWindowsHookEx(IntPtr hook);
+        [DllImport("user32.dll")]
+        private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr message, IntPtr data);
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+        [DllImport("user32.dll")]
+        private static extern uint GetWindowThreadProcessId(IntPtr window, out uint processId);
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr GetModuleHandle(string name);
+
+        public HelpKeyboardHook(Func<Keys, bool, bool> handler)
+        {
+            this.handler = handler;
+            procedure = Hook;
+            if (!HelpPlatform.Windows) return;
+            const int KeyboardLowLevel = 13;
+            try { hook = SetWindowsHookEx(KeyboardLowLevel, procedure, GetModuleHandle(null), 0); }
+            catch (DllNotFoundException) { }
+            catch (EntryPointNotFoundException) { }
+        }
+
+        public bool Installed { get { return hook != IntPtr.Zero; } }
+
+        private IntPtr Hook(int code, IntPtr message, IntPtr data)
+        {
+            if (code >= 0)
+            {
+                int kind = message.ToInt32();
+                Keys key = (Keys)Marshal.ReadInt32(data);
+                if (kind == 0x0101 || kind == 0x0105) held.Remove(key);
+                else if (kind == 0x0100 || kind == 0x0104)
+                {
+                    bool repeat = !held.Add(key);
+                    if (OwnForeground() && handler(key | Control.ModifierKeys, repeat)) return (IntPtr)1;
+                }
+            }
+            return CallNextHookEx(hook, code, message, data);
+        }
+
+        /// <summary>Indica se uma janela deste processo tem o foco do teclado.</summary>
+        public bool OwnForeground()
+        {
+            if (!HelpPlatform.Windows) return FocusedControl() != null;
+            uint process;
+            GetWindowThreadProcessId(GetForegroundWindow(), out process);
+            return process == (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+        }
+
+        /// <summary>Controle mais interno com o foco do teclado entre as janelas abertas deste processo, ou null.</summary>
+        public Control FocusedControl()
+        {
+            Control current = Application.OpenForms.Cast<Form>().FirstOrDefault(delegate(Form form) { return !form.IsDisposed && !form.InvokeRequired && form.ContainsFocus; });
+            for (Control child = current; child != null; child = child.Controls.Cast<Control>().FirstOrDefault(delegate(Control value) { return value.ContainsFocus; })) current = child;
+            return current;
+        }
+
+        public void Dispose()
+        {
+            if (hook != IntPtr.Zero) UnhookWindowsHookEx(hook);
+            hook = IntPtr.Zero;
+        }
+    }
+
+    /// <summary>IRawElementProviderSimple da UI Automation, implementado pelo provedor da tira de notificações.</summary>
+    [ComImport]
+    [Guid("d6dd68d1-86fd-4332-8666-9abedea2d24c")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IHelpNotificationProvider
+    {
+        int ProviderOptions { get; }
+        [return: MarshalAs(UnmanagedType.IUnknown)]
+        object GetPatternProvider(int patternId);
+        object GetPropertyValue(int propertyId);
+        IHelpNotificationProvider HostRawElementProvider { get; }
+    }
+
     /// <summary>Elemento de uma linha invisível, com comportamento e host de UIA.</summary>
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]
