@@ -496,7 +496,7 @@ namespace AjudaGuiada
         private readonly HashSet<Keys> held = new HashSet<Keys>();
         private IntPtr hook;
 
-        [DllImport("user32.dll", SetLastError = true)]
+        [DllImport("user32.dll")]
         private static extern IntPtr SetWindowsHookEx(int hookId, HookProcedure procedure, IntPtr module, uint threadId);
         [DllImport("user32.dll")]
         private static extern bool UnhookWindowsHookEx(IntPtr hook);
