@@ -494,6 +494,7 @@ namespace AjudaGuiada
         private readonly Func<Keys, bool, bool> handler;
         private readonly HookProcedure procedure;
         private readonly HashSet<Keys> held = new HashSet<Keys>();
+        private readonly uint processId = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
         private IntPtr hook;
 
         [DllImport("user32.dll")]
@@ -544,7 +545,7 @@ namespace AjudaGuiada
             if (!HelpPlatform.Windows) return FocusedControl() != null;
             uint process;
             GetWindowThreadProcessId(GetForegroundWindow(), out process);
-            return process == (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
+            return process == processId;
         }
 
         /// <summary>Controle mais interno com o foco do teclado entre as janelas abertas deste processo, ou null.</summary>
