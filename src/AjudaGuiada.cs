@@ -124,8 +124,7 @@ namespace AjudaGuiada
         public string Describe()
         {
             if (Keys == Keys.None) return "Não há atalho atribuído a " + Action + ".";
-            string name = KeyName(Keys);
-            return "Atalho de " + Action + ": " + name + ". " + (Global ? "Global, funciona também fora do aplicativo." : "Local, funciona na janela do aplicativo.");
+            return "Atalho de " + Action + ": " + KeyName(Keys) + ". " + (Global ? "Global, funciona também fora do aplicativo." : "Local, funciona na janela do aplicativo.");
         }
     }
 
@@ -157,8 +156,7 @@ namespace AjudaGuiada
             ActivityId = "AjudaGuiada.Context";
             keyboard = new HelpKeyboardHook(delegate(Keys key, bool repeat)
             {
-                Keys normal = key & Keys.KeyCode;
-                return AutoHandleShortcuts || IsControl(normal) ? HandleKey(key, repeat) : false;
+                return (AutoHandleShortcuts || IsControl(key & Keys.KeyCode)) && HandleKey(key, repeat);
             });
             delay.Interval = Options.DelayMilliseconds;
             delay.Tick += DeliverHint;
@@ -436,8 +434,7 @@ namespace AjudaGuiada
             // falha no evento não impede UIA nem voz
             try { if (Announcement != null) Announcement(announcement); }
             catch (Exception) { ReportCallbackFailure(); }
-            Form containingForm = target == null ? Form.ActiveForm ?? owner : target.FindForm() ?? owner;
-            Form form = containingForm;
+            Form form = target == null ? Form.ActiveForm ?? owner : target.FindForm() ?? owner;
             HelpNotificationControl control;
             if (UseUiaNotifications && notifications.TryGetValue(form, out control)) control.Notify(text, modeChange, string.IsNullOrWhiteSpace(ActivityId) ? "AjudaGuiada.Context" : ActivityId);
             try { if (SpeechOutput != null) SpeechOutput(text, modeChange); }
