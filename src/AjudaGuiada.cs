@@ -103,8 +103,8 @@ namespace AjudaGuiada
             if ((keys & Keys.Shift) != 0) parts.Add("Shift");
             Keys code = keys & Keys.KeyCode;
             string name;
-            if (code >= Keys.D0 && code <= Keys.D9) name = ((int)code - (int)Keys.D0).ToString();
-            else if (code >= Keys.NumPad0 && code <= Keys.NumPad9) name = ((int)code - (int)Keys.NumPad0) + " do teclado numérico";
+            if (code >= Keys.D0 && code <= Keys.D9) name = (code - Keys.D0).ToString();
+            else if (code >= Keys.NumPad0 && code <= Keys.NumPad9) name = (code - Keys.NumPad0) + " do teclado numérico";
             else
             {
                 switch (code)
@@ -359,7 +359,7 @@ namespace AjudaGuiada
             if (disposed || keyboard.Installed || !keyboard.OwnForeground() || message.Msg != 0x0100 && message.Msg != 0x0104) return false;
             Keys key = (Keys)message.WParam.ToInt32();
             if (!AutoHandleShortcuts && !IsControl(key)) return false;
-            return HandleKey((Keys)((int)key | (int)Control.ModifierKeys), ((long)message.LParam & 0x40000000L) != 0L);
+            return HandleKey(key | Control.ModifierKeys, ((long)message.LParam & 0x40000000L) != 0L);
         }
 
         private string Context(Control control)
