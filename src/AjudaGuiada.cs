@@ -156,7 +156,7 @@ namespace AjudaGuiada
             ActivityId = "AjudaGuiada.Context";
             keyboard = new HelpKeyboardHook(delegate(Keys key, bool repeat)
             {
-                return (AutoHandleShortcuts || IsControl(key & Keys.KeyCode)) && HandleKey(key, repeat);
+                return (AutoHandleShortcuts || IsControlKey(key & Keys.KeyCode)) && HandleKey(key, repeat);
             });
             delay.Interval = Options.DelayMilliseconds;
             delay.Tick += DeliverHint;
@@ -337,7 +337,7 @@ namespace AjudaGuiada
         {
             if (disposed) return false;
             Keys key = keyData & Keys.KeyCode;
-            if (IsControl(key))
+            if (IsControlKey(key))
             {
                 CancelPendingHint();
                 lastFocus = keyboard.FocusedControl();
@@ -351,14 +351,14 @@ namespace AjudaGuiada
             return true;
         }
 
-        private static bool IsControl(Keys key) { return key == Keys.ControlKey || key == Keys.LControlKey || key == Keys.RControlKey; }
+        private static bool IsControlKey(Keys key) { return key == Keys.ControlKey || key == Keys.LControlKey || key == Keys.RControlKey; }
 
         /// <summary>Alternativa local quando o gancho de teclado não está instalado.</summary>
         public bool PreFilterMessage(ref Message message)
         {
             if (disposed || keyboard.Installed || !keyboard.OwnForeground() || message.Msg != 0x0100 && message.Msg != 0x0104) return false;
             Keys key = (Keys)message.WParam.ToInt32();
-            if (!AutoHandleShortcuts && !IsControl(key)) return false;
+            if (!AutoHandleShortcuts && !IsControlKey(key)) return false;
             return HandleKey(key | Control.ModifierKeys, ((long)message.LParam & 0x40000000L) != 0L);
         }
 
